@@ -215,6 +215,10 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
                 global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.DeleteDC(hMemdcOverlay);
                 memBmpOverlay.Dispose();
                 memDCOverlay.Dispose();
+
+                overlayCropForm.CallingClosed = true;
+                overlayCropForm.Close();
+                overlayCropForm = null;
             }
 
             global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.DeleteObject(hMemBmp);
