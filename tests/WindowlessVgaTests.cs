@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using Welvanix.DisplayLink.GraphicsOutputs.CroppedVga;
 using Welvanix.DisplayLink.Interfaces.GraphicsOutput;
 using Xunit;
 
