@@ -219,6 +219,7 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
                 overlayCropForm.CallingClosed = true;
                 overlayCropForm.Close();
                 overlayCropForm = null;
+                _isOverlay = false;
             }
 
             global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.DeleteObject(hMemBmp);
@@ -279,8 +280,8 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
         }
 
         /// <summary>
-        /// Only the overlay overload sets this. The other InitializeOutput leaves it unchanged,
-        /// which keeps FinalizeOutput away from overlay handles that were never created.
+        /// Only the overlay overload sets this, and FinalizeOutput clears it, which keeps
+        /// FinalizeOutput away from overlay handles that were never created or are already freed.
         /// </summary>
         private bool _isOverlay = false;
         public bool InitializeOutput(int width, int height, double pitch, OutputColor outputColor, Point position, int outputDevice, bool enableOverlay)

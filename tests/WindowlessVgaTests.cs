@@ -159,6 +159,11 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga.Tests
             output.FinalizeOutput();
             opened = false;
             Assert.Empty(Application.OpenForms.OfType<CropForm>());
+
+            // A later output without the overlay leaves the freed overlay alone.
+            Open(new Point(100, 50));
+            output.FinalizeOutput();
+            opened = false;
         }
 
         [Fact]
