@@ -128,6 +128,7 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
             BitBlt(g_DC, 0, 0, Panel1.Width, Panel1.Height, newImageDC, 0, 0, TernaryRasterOperations.SRCCOPY);
 
             g.ReleaseHdc(g_DC);
+            g.Dispose();
         }
 
         public void SetImageOverlay(IntPtr newImageDC)
