@@ -211,8 +211,9 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
 
             if (_isOverlay)
             {
-                global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.DeleteObject(hMemBmpOverlay);
+                // The DC goes first: a bitmap still selected into a DC cannot be deleted.
                 global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.DeleteDC(hMemdcOverlay);
+                global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.DeleteObject(hMemBmpOverlay);
                 memBmpOverlay.Dispose();
                 memDCOverlay.Dispose();
 
@@ -222,8 +223,8 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
                 _isOverlay = false;
             }
 
-            global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.DeleteObject(hMemBmp);
             global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.DeleteDC(hMemdc);
+            global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.DeleteObject(hMemBmp);
             memBmp.Dispose();
             memDC.Dispose();
 

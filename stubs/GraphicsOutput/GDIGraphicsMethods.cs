@@ -152,6 +152,14 @@ namespace Welvanix.DisplayLink.Interfaces.GraphicsOutput
             {
                 return false;
             }
+            // As on Windows, a bitmap that is selected into a DC is not deleted.
+            foreach (MemoryDC dc in memoryDCs.Values)
+            {
+                if (dc.Selected == hObject)
+                {
+                    return false;
+                }
+            }
             bitmaps.Remove(hObject);
             bitmap.Dispose();
             GdipDisposeImage(hObject);
