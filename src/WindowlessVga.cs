@@ -185,9 +185,8 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
                 System.IntPtr oldBmpB = global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.SelectObject(hMemdc, memBmpB);
                 cropForm.SetImage(hMemdc);
 
-                System.IntPtr hMemBmpRestored = global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.SelectObject(hMemdc, oldBmpB);
+                global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.SelectObject(hMemdc, oldBmpB);
                 global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.DeleteObject(memBmpB);
-                global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.DeleteObject(hMemBmpRestored);
 
                 return true;
             }
