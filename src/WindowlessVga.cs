@@ -77,7 +77,7 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
             cropForm = new CropForm(width, height, false);
 
             // Find which screen to place the output on
-            var screens = System.Windows.Forms.Screen.AllScreens;
+            var screens = Screen.AllScreens;
 
             // Two screens are required even when outputDevice is 0, so a single-monitor setup
             // always fails here.
@@ -124,12 +124,12 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
             System.IntPtr hDC = canvas.GetHdc();
             // The memory DC is made compatible with the panel's DC and stays usable after that DC
             // is released below.
-            hMemdc = global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.CreateCompatibleDC(hDC);
+            hMemdc = GDIGraphicsMethods.CreateCompatibleDC(hDC);
 
             // GetHbitmap returns a new GDI bitmap copied from memBmp. Drawing through memDC lands
             // in that copy, not in memBmp, and the copy is deleted in FinalizeOutput.
             hMemBmp = memBmp.GetHbitmap();
-            global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.SelectObject(hMemdc, hMemBmp);
+            GDIGraphicsMethods.SelectObject(hMemdc, hMemBmp);
             memDC = System.Drawing.Graphics.FromHdc(hMemdc);
 
             canvas.ReleaseHdc(hDC);
@@ -182,11 +182,11 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
                 // The caller's bitmap is selected into hMemdc only for this SetImage call. The
                 // previous selection is put back so DisplayBitmap(float) again shows what was
                 // drawn through memDC.
-                System.IntPtr oldBmpB = global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.SelectObject(hMemdc, memBmpB);
+                System.IntPtr oldBmpB = GDIGraphicsMethods.SelectObject(hMemdc, memBmpB);
                 cropForm.SetImage(hMemdc);
 
-                global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.SelectObject(hMemdc, oldBmpB);
-                global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.DeleteObject(memBmpB);
+                GDIGraphicsMethods.SelectObject(hMemdc, oldBmpB);
+                GDIGraphicsMethods.DeleteObject(memBmpB);
 
                 return true;
             }
@@ -211,8 +211,8 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
             if (_isOverlay)
             {
                 // The DC goes first: a bitmap still selected into a DC cannot be deleted.
-                global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.DeleteDC(hMemdcOverlay);
-                global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.DeleteObject(hMemBmpOverlay);
+                GDIGraphicsMethods.DeleteDC(hMemdcOverlay);
+                GDIGraphicsMethods.DeleteObject(hMemBmpOverlay);
                 memBmpOverlay.Dispose();
                 memDCOverlay.Dispose();
 
@@ -222,8 +222,8 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
                 _isOverlay = false;
             }
 
-            global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.DeleteDC(hMemdc);
-            global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.DeleteObject(hMemBmp);
+            GDIGraphicsMethods.DeleteDC(hMemdc);
+            GDIGraphicsMethods.DeleteObject(hMemBmp);
             memBmp.Dispose();
             memDC.Dispose();
 
@@ -296,7 +296,7 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
             cropForm = new CropForm(width, height, false);
 
             // Find which screen to place the output on
-            var screens = System.Windows.Forms.Screen.AllScreens;
+            var screens = Screen.AllScreens;
 
             if (screens.Length > 1 && outputDevice < screens.Length)
             {
@@ -331,10 +331,10 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
 
             System.Drawing.Graphics canvas = cropForm.Panel1.CreateGraphics();
             System.IntPtr hDC = canvas.GetHdc();
-            hMemdc = global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.CreateCompatibleDC(hDC);
+            hMemdc = GDIGraphicsMethods.CreateCompatibleDC(hDC);
 
             hMemBmp = memBmp.GetHbitmap();
-            global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.SelectObject(hMemdc, hMemBmp);
+            GDIGraphicsMethods.SelectObject(hMemdc, hMemBmp);
             memDC = System.Drawing.Graphics.FromHdc(hMemdc);
 
             canvas.ReleaseHdc(hDC);
@@ -384,10 +384,10 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
                 System.Drawing.Graphics canvasOverlay = overlayCropForm.Panel1.CreateGraphics();
                 // hDC is reused for the overlay panel's DC after the main panel's DC was released.
                 hDC = canvasOverlay.GetHdc();
-                hMemdcOverlay = global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.CreateCompatibleDC(hDC);
+                hMemdcOverlay = GDIGraphicsMethods.CreateCompatibleDC(hDC);
 
                 hMemBmpOverlay = memBmpOverlay.GetHbitmap();
-                global::Welvanix.DisplayLink.Interfaces.GraphicsOutput.GDIGraphicsMethods.SelectObject(hMemdcOverlay, hMemBmpOverlay);
+                GDIGraphicsMethods.SelectObject(hMemdcOverlay, hMemBmpOverlay);
                 memDCOverlay = System.Drawing.Graphics.FromHdc(hMemdcOverlay);
 
                 canvasOverlay.ReleaseHdc(hDC);
