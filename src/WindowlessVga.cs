@@ -33,8 +33,7 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
         {
             get
             {
-                Dictionary<string, OutputColor> dictionary = new Dictionary<string, OutputColor> { { "Full Color",  OutputColor.FullColor} };
-                return dictionary;
+                return new Dictionary<string, OutputColor> { { "Full Color", OutputColor.FullColor } };
             }
         }
 
@@ -273,7 +272,7 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
         {
             if (overlayCropForm != null)
             {
-                overlayCropForm.SetImageOverlay((System.Drawing.Image)bitmap);
+                overlayCropForm.SetImageOverlay(bitmap);
                 return true;
             }
             return false;
