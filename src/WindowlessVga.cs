@@ -177,15 +177,15 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
         {
             if (cropForm != null)
             {
-                System.IntPtr memBmpB = bitmap.GetHbitmap();
+                System.IntPtr hBitmap = bitmap.GetHbitmap();
                 // The caller's bitmap is selected into hMemdc only for this SetImage call. The
                 // previous selection is put back so DisplayBitmap(float) again shows what was
                 // drawn through memDC.
-                System.IntPtr oldBmpB = GDIGraphicsMethods.SelectObject(hMemdc, memBmpB);
+                System.IntPtr oldBitmap = GDIGraphicsMethods.SelectObject(hMemdc, hBitmap);
                 cropForm.SetImage(hMemdc);
 
-                GDIGraphicsMethods.SelectObject(hMemdc, oldBmpB);
-                GDIGraphicsMethods.DeleteObject(memBmpB);
+                GDIGraphicsMethods.SelectObject(hMemdc, oldBitmap);
+                GDIGraphicsMethods.DeleteObject(hBitmap);
 
                 return true;
             }
