@@ -37,8 +37,8 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
             this.Panel1.Name = "Panel1";
             this.Panel1.Size = new System.Drawing.Size(285, 264);
             this.Panel1.TabIndex = 0;
-            this.Panel1.MouseEnter += new System.EventHandler(this.pictureBox1_MouseEnter);
-            this.Panel1.MouseLeave += new System.EventHandler(this.pictureBox1_MouseLeave);
+            this.Panel1.MouseEnter += new System.EventHandler(this.Panel1_MouseEnter);
+            this.Panel1.MouseLeave += new System.EventHandler(this.Panel1_MouseLeave);
             // 
             // CropForm
             // 
@@ -58,7 +58,7 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
             this.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
             this.Text = "SimForm";
             this.TopMost = true;
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.SimForm_FormClosing);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.CropForm_FormClosing);
             this.MouseEnter += new System.EventHandler(this.CropForm_MouseEnter);
             this.MouseLeave += new System.EventHandler(this.CropForm_MouseLeave);
             this.ResumeLayout(false);

@@ -106,7 +106,7 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
             }
         }
 
-        private void SimForm_FormClosing(object sender, FormClosingEventArgs e)
+        private void CropForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             // Only a user close is refused. The program sets CallingClosed first, and closes for
             // other reasons still go through.
@@ -229,7 +229,7 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
 
         private void CropForm_MouseEnter(object sender, EventArgs e)
         {
-            // Hide the cursor completely while hovering over the SimForm
+            // Hide the cursor completely while hovering over the CropForm
             Cursor.Hide();
         }
 
@@ -238,12 +238,12 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
             Cursor.Show();
         }
 
-        private void pictureBox1_MouseEnter(object sender, EventArgs e)
+        private void Panel1_MouseEnter(object sender, EventArgs e)
         {
             Cursor.Hide();
         }
 
-        private void pictureBox1_MouseLeave(object sender, EventArgs e)
+        private void Panel1_MouseLeave(object sender, EventArgs e)
         {
             Cursor.Show();
         }
