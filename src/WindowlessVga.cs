@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
@@ -54,14 +55,14 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
         }
 
         private CropForm cropForm;
-        private System.IntPtr hMemBmp;
-        private System.IntPtr hMemBmpOverlay;
-        private System.IntPtr hMemdc;
-        private System.IntPtr hMemdcOverlay;
-        private System.Drawing.Bitmap memBmp;
-        private System.Drawing.Bitmap memBmpOverlay;
-        private System.Drawing.Graphics memDC;
-        private System.Drawing.Graphics memDCOverlay;
+        private IntPtr hMemBmp;
+        private IntPtr hMemBmpOverlay;
+        private IntPtr hMemdc;
+        private IntPtr hMemdcOverlay;
+        private Bitmap memBmp;
+        private Bitmap memBmpOverlay;
+        private Graphics memDC;
+        private Graphics memDCOverlay;
         private CropForm overlayCropForm;
 
         public bool InitializeOutput(int width, int height, double pitch, OutputColor outputColor, Point position, int outputDevice)
@@ -114,13 +115,13 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
 
             // Sized from the panel rather than from width and height, so it matches whatever area
             // CropForm gives Panel1.
-            memBmp = new System.Drawing.Bitmap(
+            memBmp = new Bitmap(
                 cropForm.Panel1.Width,
                 cropForm.Panel1.Height,
                 System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
 
-            System.Drawing.Graphics canvas = cropForm.Panel1.CreateGraphics();
-            System.IntPtr hDC = canvas.GetHdc();
+            Graphics canvas = cropForm.Panel1.CreateGraphics();
+            IntPtr hDC = canvas.GetHdc();
             // The memory DC is made compatible with the panel's DC and stays usable after that DC
             // is released below.
             hMemdc = GDIGraphicsMethods.CreateCompatibleDC(hDC);
@@ -129,7 +130,7 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
             // in that copy, not in memBmp, and the copy is deleted in FinalizeOutput.
             hMemBmp = memBmp.GetHbitmap();
             GDIGraphicsMethods.SelectObject(hMemdc, hMemBmp);
-            memDC = System.Drawing.Graphics.FromHdc(hMemdc);
+            memDC = Graphics.FromHdc(hMemdc);
 
             canvas.ReleaseHdc(hDC);
             canvas.Dispose();
@@ -139,19 +140,19 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
             return true;
         }
 
-        public System.Drawing.Graphics GetGraphics()
+        public Graphics GetGraphics()
         {
             return memDC;
         }
 
-        public System.Drawing.Bitmap GetBitmap()
+        public Bitmap GetBitmap()
         {
             return memBmp;
         }
 
         public bool ActiveDisplayFromBitmap() { return false; }
 
-        public System.IntPtr GetHandle()
+        public IntPtr GetHandle()
         {
             // Throws if called before InitializeOutput or after FinalizeOutput, since cropForm is
             // null then.
@@ -173,15 +174,15 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
             return false;
         }
 
-        public bool DisplayBitmap(System.Drawing.Bitmap bitmap, float redNormValue)
+        public bool DisplayBitmap(Bitmap bitmap, float redNormValue)
         {
             if (cropForm != null)
             {
-                System.IntPtr hBitmap = bitmap.GetHbitmap();
+                IntPtr hBitmap = bitmap.GetHbitmap();
                 // The caller's bitmap is selected into hMemdc only for this SetImage call. The
                 // previous selection is put back so DisplayBitmap(float) again shows what was
                 // drawn through memDC.
-                System.IntPtr oldBitmap = GDIGraphicsMethods.SelectObject(hMemdc, hBitmap);
+                IntPtr oldBitmap = GDIGraphicsMethods.SelectObject(hMemdc, hBitmap);
                 cropForm.SetImage(hMemdc);
 
                 GDIGraphicsMethods.SelectObject(hMemdc, oldBitmap);
@@ -241,7 +242,7 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
 
         public bool ClearDisplay()
         {
-            memDC.Clear(System.Drawing.Color.Black);
+            memDC.Clear(Color.Black);
             return DisplayBitmap(1.0f);
         }
 
@@ -249,11 +250,11 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
         {
             // Cleared to transparent rather than black so the main output shows through wherever
             // nothing is drawn on the overlay.
-            memDCOverlay.Clear(System.Drawing.Color.Transparent);
+            memDCOverlay.Clear(Color.Transparent);
             return DisplayOverlayBitmap(1.0f);
         }
 
-        public System.Drawing.Graphics GetOverlayGraphics()
+        public Graphics GetOverlayGraphics()
         {
             return memDCOverlay;
         }
@@ -268,7 +269,7 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
             return false;
         }
 
-        public bool DisplayOverlayBitmap(System.Drawing.Bitmap bitmap, float redNormValue)
+        public bool DisplayOverlayBitmap(Bitmap bitmap, float redNormValue)
         {
             if (overlayCropForm != null)
             {
@@ -323,18 +324,18 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
                 return false;
             }
 
-            memBmp = new System.Drawing.Bitmap(
+            memBmp = new Bitmap(
                 cropForm.Panel1.Width,
                 cropForm.Panel1.Height,
                 System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
 
-            System.Drawing.Graphics canvas = cropForm.Panel1.CreateGraphics();
-            System.IntPtr hDC = canvas.GetHdc();
+            Graphics canvas = cropForm.Panel1.CreateGraphics();
+            IntPtr hDC = canvas.GetHdc();
             hMemdc = GDIGraphicsMethods.CreateCompatibleDC(hDC);
 
             hMemBmp = memBmp.GetHbitmap();
             GDIGraphicsMethods.SelectObject(hMemdc, hMemBmp);
-            memDC = System.Drawing.Graphics.FromHdc(hMemdc);
+            memDC = Graphics.FromHdc(hMemdc);
 
             canvas.ReleaseHdc(hDC);
             canvas.Dispose();
@@ -375,19 +376,19 @@ namespace Welvanix.DisplayLink.GraphicsOutputs.CroppedVga
                     return false;
                 }
 
-                memBmpOverlay   = new System.Drawing.Bitmap(
+                memBmpOverlay   = new Bitmap(
                 overlayCropForm.Panel1.Width,
                 overlayCropForm.Panel1.Height,
                 System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
 
-                System.Drawing.Graphics canvasOverlay = overlayCropForm.Panel1.CreateGraphics();
+                Graphics canvasOverlay = overlayCropForm.Panel1.CreateGraphics();
                 // hDC is reused for the overlay panel's DC after the main panel's DC was released.
                 hDC = canvasOverlay.GetHdc();
                 hMemdcOverlay = GDIGraphicsMethods.CreateCompatibleDC(hDC);
 
                 hMemBmpOverlay = memBmpOverlay.GetHbitmap();
                 GDIGraphicsMethods.SelectObject(hMemdcOverlay, hMemBmpOverlay);
-                memDCOverlay = System.Drawing.Graphics.FromHdc(hMemdcOverlay);
+                memDCOverlay = Graphics.FromHdc(hMemdcOverlay);
 
                 canvasOverlay.ReleaseHdc(hDC);
                 canvasOverlay.Dispose();
